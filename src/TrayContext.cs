@@ -29,6 +29,9 @@ namespace XPNetwork
             popup = new NetworkPopup(SkinDefinition.Load(config.Skin));
             popup.ApplyDisplay(config);
             popup.RefreshRequested = new Action(RefreshStatus);
+            // ConfigChanged marshals through the popup's handle, so it is created before the
+            // popup is first shown.
+            IntPtr popupHandle = popup.Handle;
 
             ContextMenu menu = new ContextMenu();
             menu.MenuItems.Add(new MenuItem("Settings", delegate { OpenSettings(); }));

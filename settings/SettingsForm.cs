@@ -30,7 +30,7 @@ namespace XPNetwork
             Font = new Font("Tahoma", 8.25f);
             ComboBox skin = AddChoice("Skin", ProductInfo.SkinNames, config.Skin);
             CheckBox keepOnTop = AddCheck("KeepOnTop", "Keep on top", config.KeepOnTop);
-            CheckBox hideFullscreen = AddCheck("HideFullscreen", "Hide while a full-screen window is in front", config.HideFullscreen);
+            CheckBox hideFullscreen = AddCheck("HideFullscreen", "Hide over full-screen windows", config.HideFullscreen);
             CheckBox maskIPAddress = AddCheck("MaskIPAddress", "Mask IP addresses", config.MaskIPAddress);
             ComboBox position = AddChoice("Position", new[] { "Bottom", "Top", "Left", "Right" }, config.Position);
             NumericUpDown offsetX = AddNumber("OffsetX", config.OffsetX, -9999);

@@ -73,6 +73,14 @@ namespace XPNetwork.Tests
         }
 
         [Fact]
+        public void ANetworkListedWithAndWithoutAProfileIsOneEntryWithItsProfile()
+        {
+            File.WriteAllText(Harness.StatePath, "adapter=yes\nradio=on\nnetwork=50 none Cafe\nnetwork=50 profile Cafe\n");
+            WifiNetworkInfo cafe = Assert.Single(WifiManager.Read().Networks);
+            Assert.Equal(new object[] { "Cafe", "Cafe", true }, new object[] { cafe.Name, cafe.ProfileName, cafe.HasProfile });
+        }
+
+        [Fact]
         public void WiredListShowsEachAdapterAndNetworkConnections()
         {
             Harness.OnUiThread(delegate

@@ -107,22 +107,19 @@ namespace XPNetwork
                 {
                     return Failure("WlanGetAvailableNetworkList", code);
                 }
-                Dictionary<string, WifiNetworkInfo> bySsid = new Dictionary<string, WifiNetworkInfo>();
                 for (int i = 0; i < Marshal.ReadInt32(data); i++)
                 {
                     WifiNetworkInfo network = ReadNetwork(new IntPtr(data.ToInt64() + 8 + i * NetworkSize));
-                    WifiNetworkInfo seen;
+                    int seen = status.Networks.FindIndex(delegate(WifiNetworkInfo x) { return x.Name == network.Name; });
                     // Windows lists a network once per profile and once without one; the entry
                     // that is connected, or else has a profile, stands for its SSID.
-                    if (!bySsid.TryGetValue(network.Name, out seen))
+                    if (seen < 0)
                     {
-                        bySsid[network.Name] = network;
                         status.Networks.Add(network);
                     }
-                    else if (network.Connected || (network.HasProfile && !seen.HasProfile && !seen.Connected))
+                    else if (network.Connected || (network.HasProfile && !status.Networks[seen].HasProfile && !status.Networks[seen].Connected))
                     {
-                        status.Networks[status.Networks.IndexOf(seen)] = network;
-                        bySsid[network.Name] = network;
+                        status.Networks[seen] = network;
                     }
                 }
                 WlanFreeMemory(data);

@@ -7,7 +7,7 @@ using Xunit;
 namespace XPNetwork.Tests
 {
     /// <summary>
-    /// Runs the whole tray program as ProgramV2 starts it, over the example Wi-Fi state.
+    /// Runs the whole tray program as Program.Main starts it, over the example Wi-Fi state.
     /// </summary>
     public sealed class TrayTests : IDisposable
     {

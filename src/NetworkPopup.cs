@@ -137,11 +137,11 @@ namespace XPNetwork {
                 wifiDropdown.Enabled=false;
                 // The radio call runs off the UI thread so the window stays responsive. The list
                 // stays disabled until the refresh rebuilds it.
-                string error=await System.Threading.Tasks.Task.Run<string>(delegate { return WifiManager.SetRadio(choice.Action==1); });
+                string error=await Task.Run<string>(delegate { return WifiManager.SetRadio(choice.Action==1); });
                 if(!String.IsNullOrEmpty(error)) MessageBox.Show(error,"XP Network",MessageBoxButtons.OK,MessageBoxIcon.Warning);
                 // Waits before refreshing so that the radio state reported by the next read has
                 // had time to change.
-                await System.Threading.Tasks.Task.Delay(900);
+                await Task.Delay(900);
             } else if(choice.Action==3) { Process.Start(new ProcessStartInfo("ms-availablenetworks:") { UseShellExecute=true }); }
             else if(choice.Network!=null) {
                 // With no saved profile the program cannot join directly, so first-time setup is
@@ -151,11 +151,11 @@ namespace XPNetwork {
                     if(answer==DialogResult.Yes) Process.Start(new ProcessStartInfo("ms-availablenetworks:") { UseShellExecute=true });
                 } else {
                     wifiDropdown.Enabled=false;
-                    string error=await System.Threading.Tasks.Task.Run<string>(delegate { return WifiManager.Connect(choice.Network.ProfileName); });
+                    string error=await Task.Run<string>(delegate { return WifiManager.Connect(choice.Network.ProfileName); });
                     if(!String.IsNullOrEmpty(error)) MessageBox.Show(error,"XP Network",MessageBoxButtons.OK,MessageBoxIcon.Warning);
                     // Gives the connection time to come up before RefreshRequested reads the state
                     // again.
-                    await System.Threading.Tasks.Task.Delay(1200);
+                    await Task.Delay(1200);
                 }
             }
             // Runs after every path, including the ones that only open a window, so the list is

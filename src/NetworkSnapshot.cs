@@ -28,7 +28,7 @@ namespace XPNetwork {
             else if(!result.Wifi.RadioOn) result.WifiText="Wi-Fi is turned off";
             else if(connectedWifi!=null) { result.WifiText="Connected: "+connectedWifi.Name; result.PrimaryNetwork=connectedWifi.Name; result.Connected=true; }
             else result.WifiText="Not connected  |  "+result.Wifi.Networks.Count+" available";
-            foreach(var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()) {
+            foreach(var nic in NetworkInterface.GetAllNetworkInterfaces()) {
                 if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback || nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
                 bool wired=nic.NetworkInterfaceType==NetworkInterfaceType.Ethernet || nic.NetworkInterfaceType==NetworkInterfaceType.GigabitEthernet || nic.NetworkInterfaceType==NetworkInterfaceType.FastEthernetFx || nic.NetworkInterfaceType==NetworkInterfaceType.FastEthernetT;
                 // Adapters whose name or description matches a virtual marker are skipped, so

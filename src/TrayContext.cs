@@ -28,10 +28,10 @@ namespace XPNetwork
             disconnectedIcon = new Icon(Path.Combine(ProductInfo.BaseDirectory, "Assets", "disconnected.ico"));
             popup = new NetworkPopup(SkinDefinition.Load(config.Skin));
             popup.ApplyDisplay(config);
-            popup.RefreshRequested = new Action(RefreshStatus);
+            popup.RefreshRequested = RefreshStatus;
             // ConfigChanged marshals through the popup's handle, so it is created before the
             // popup is first shown.
-            IntPtr popupHandle = popup.Handle;
+            _ = popup.Handle;
 
             ContextMenu menu = new ContextMenu();
             menu.MenuItems.Add(new MenuItem("Settings", delegate { OpenSettings(); }));
